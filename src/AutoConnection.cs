@@ -7,7 +7,7 @@ public class AutoConnection : MonoBehaviour
     private kcp2k.KcpTransport networkManagertransport = default;
 
     private string localHostAdress         = "localhost";
-    private string serverIpV4PublicAdress = "203.0.113.10";
+    public  string serverIpV4PublicAdress = "203.0.113.10";
     private int    serverPort              = 8000;
 
     public static AutoConnection Instance;

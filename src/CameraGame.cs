@@ -104,9 +104,9 @@ public class CameraGame : MonoBehaviour {
             cameraView.transform.position = resetCameraPosition;
             cameraView.transform.rotation = resetCameraRotation;
             zoom = resetCameraZoom;
-            // Only the vertical angle is reset here, so currentXZAngle keeps its old value after a
-            // reset and the horizontal clamp is measured from it.
+            // Both angles are reset, so the clamps are measured from the reset pose again.
             currentYAngle = 0;
+            currentXZAngle = 0;
         }
     }
 

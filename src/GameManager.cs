@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using TK.G.D3;
 using TMPro;
 using UnityEngine;
 
@@ -164,7 +165,7 @@ public class GameManager : NetworkBehaviour
 
     public int PlayersNumber
     {
-        set => this.NetworkplayersNumber = value;
+        set => this.playersNumber = value;
         get => this.playersNumber;
     }
 
@@ -252,7 +253,7 @@ public class GameManager : NetworkBehaviour
         }
         if (NetworkServer.active)
         {
-            this.NetworkallPlayersAreConnected = true;
+            this.allPlayersAreConnected = true;
         }
 
         while (this.allPlayersAreConnected != true)
@@ -305,7 +306,7 @@ public class GameManager : NetworkBehaviour
             Debug.Log("Begin Server Initialization");
             ServResetPlayerIsReadyDictionary();
             yield return InitializeServerGame();
-            this.NetworkisInitialized = true;
+            this.isInitialized = true;
         }
 
         while (this.isInitialized != true)
@@ -320,6 +321,10 @@ public class GameManager : NetworkBehaviour
         Debug.Log("Start game");
         if (NetworkServer.active)
         {            
+            foreach (var player in playerList)
+            {
+                player.connectionToClient.Send(new StartGameMessage());
+            }
             StartCoroutine(StartGame());
         }
     }
@@ -345,7 +350,7 @@ public class GameManager : NetworkBehaviour
 
         // Calcul rayon du cercle autour des joueurs
         int nbrSides = this.playersNumber < 3 ? 3 : this.playersNumber;
-        NetworkbordCircumscribedCircleRadius = 350f * Mathf.Cos(Mathf.PI / nbrSides);
+        bordCircumscribedCircleRadius = 350f * Mathf.Cos(Mathf.PI / nbrSides);
 
         SetNumberOfDefuserRemaining(playersNumber);
 
@@ -371,8 +376,8 @@ public class GameManager : NetworkBehaviour
         yield return InstanciateTimeBombDeckCards(deckCardByPlayer);
 
         // Premier joueur a piocher
-        this.NetworkplayerIndexMustPlay = GetRandomPlayerIndex(playerList.Count);
-        this.NetworknumberOfCardChoosed = 0;
+        this.playerIndexMustPlay = GetRandomPlayerIndex(playerList.Count);
+        this.numberOfCardChoosed = 0;
     }
 
     [Server]
@@ -456,21 +461,21 @@ public class GameManager : NetworkBehaviour
     {
         UpdateCardDragging();
         RpcUpdateImageYourTurn(playerList[this.playerIndexMustPlay]);
-        this.NetworkOnChoosingCardStep = true;
+        this.OnChoosingCardStep = true;
 
         while (this.numberOfCardChoosed < this.playersNumber && !this.gameIsOver)
         {
             yield return new WaitForSeconds(.1f);
         }
-        this.NetworkturnsLeft = this.turnsLeft - 1;
-        this.NetworkOnChoosingCardStep = false;
+        this.turnsLeft = this.turnsLeft - 1;
+        this.OnChoosingCardStep = false;
 
         yield return new WaitForSeconds(2);
 
         if (!gameIsOver)
         {
             yield return InstanciateTimeBombNewTurn();
-            this.NetworknumberOfCardChoosed = 0;
+            this.numberOfCardChoosed = 0;
         }
     }
 
@@ -1305,11 +1310,11 @@ public class GameManager : NetworkBehaviour
         }
 
         // On passe le jeu au joueur suivant ou on recommence
-        this.NetworkplayerIndexMustPlay = inChoosedCard.PlayerIndex;
+        this.playerIndexMustPlay = inChoosedCard.PlayerIndex;
 
         RpcUpdateImageYourTurn(playerList[this.playerIndexMustPlay]);
 
-        this.NetworknumberOfCardChoosed = this.numberOfCardChoosed + 1;
+        this.numberOfCardChoosed = this.numberOfCardChoosed + 1;
         this.UpdateCardDragging();
     }
 

@@ -1,3 +1,4 @@
+using TK.G.D3;
 using UnityEngine;
 
 public class Placeblock : MonoBehaviour

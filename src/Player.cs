@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Mirror;
 using UnityEngine;
 
@@ -78,9 +79,10 @@ public class Player : NetworkBehaviour
     [Server]
     public static bool ClientsAreReady()
     {
-        // Returns false when no server is running, otherwise true regardless of ReadyClients.
+        // Returns false when no server is running, otherwise whether every connected player has
+        // told the server that it is ready.
         if (!NetworkServer.active) return default;
 
-        return true;
+        return NetworkServer.connections.Values.All(conn => ReadyClients.Contains(conn.identity));
     }
 }
