@@ -590,9 +590,10 @@ public class GameManager : NetworkBehaviour
     #endregion  
 
     [ClientRpc]
-    void RpcInstantiateTimeRoleCards(List<List<string>> inRoleCardByPlayer)
+    void RpcInstantiateTimeRoleCards(List<NetworkIdentity> inPlayerList, List<List<string>> inRoleCardByPlayer)
     {
-        int index = playerList.IndexOf(Player.Local.netIdentity);
+        // The synced playerList may not have reached this client yet: the server sends its order along.
+        int index = inPlayerList.IndexOf(Player.Local.netIdentity);
         int cpt = 0;
         foreach (var roleByplayer in inRoleCardByPlayer)
         {
@@ -918,7 +919,7 @@ public class GameManager : NetworkBehaviour
             this.roleByPlayerDictionary.Add(id, role2Set);
             cpt++;
         }
-        RpcInstantiateTimeRoleCards(inRoleCardByPlayer);
+        RpcInstantiateTimeRoleCards(this.playerList.ToList(), inRoleCardByPlayer);
     }
 
     [Command(requiresAuthority = false)]
