@@ -40,7 +40,6 @@ namespace Mirror
         public bool isClient => netIdentity != null && netIdentity.isClient;
         public bool isLocalPlayer => netIdentity != null && netIdentity.isLocalPlayer;
         public bool isClientOnly => isClient && !isServer;
-        public bool isServerOnly => isServer && !isClient;
         public bool isOwned => netIdentity != null && netIdentity.isOwned;
         public NetworkConnectionToClient connectionToClient => netIdentity != null ? netIdentity.connectionToClient : null;
 

@@ -110,11 +110,6 @@ namespace Mirror
             conn.identity = null;
         }
 
-        public static void SendToAll<T>(T message) where T : struct, NetworkMessage
-        {
-            foreach (var conn in connections.Values) conn.Send(message);
-        }
-
         internal static NetworkConnectionToClient AddLocalConnection()
         {
             localConnection = new NetworkConnectionToClient(0, null);

@@ -15,7 +15,6 @@ namespace UnityEngine {
         public string name { get => GetName(); set => SetName(value); }
         internal virtual string GetName() => objectName;
         internal virtual void SetName(string value) => objectName = value;
-        public int GetInstanceID() => id;
 
         static bool IsNull(Object o) => o is null || o.destroyed;
         public static bool operator ==(Object a, Object b) {
@@ -146,7 +145,6 @@ namespace UnityEngine {
     public class Behaviour : Component {
         [SerializeField] bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isActiveAndEnabled => m_Enabled && go != null && go.activeInHierarchy;
     }
 
     // Messages (Awake, Start, Update, OnDestroy) are found by name, any access, as Unity does.

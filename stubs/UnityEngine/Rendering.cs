@@ -15,11 +15,6 @@ namespace UnityEngine {
         public int pixelHeight => 600;
         public float aspect => (float)pixelWidth / pixelHeight;
 
-        // The first enabled camera tagged "MainCamera" on an active object, or null.
-        public static Camera main => EngineHost.SceneObjects()
-            .Where(go => go.activeInHierarchy && go.tag == "MainCamera")
-            .Select(go => go.GetComponent<Camera>()).FirstOrDefault(c => c != null && c.enabled);
-
         // Screen points are in pixels from the bottom-left corner.
         public Ray ScreenPointToRay(Vector3 pos) {
             float nx = pos.x / pixelWidth * 2 - 1, ny = pos.y / pixelHeight * 2 - 1;
@@ -50,7 +45,6 @@ namespace UnityEngine {
 
         public Mesh() { name = ""; }
 
-        public int vertexCount => verts.Length;
         public Vector3[] normals => (Vector3[])norms.Clone();
 
         public Vector3[] vertices {

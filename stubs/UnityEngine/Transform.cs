@@ -15,8 +15,6 @@ namespace UnityEngine {
 
         public Transform parent { get => parentT; set => SetParent(value); }
         public Transform root => parentT == null ? this : parentT.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Vector3 localPosition { get => localPos; set => localPos = value; }
@@ -79,6 +77,5 @@ namespace UnityEngine {
             rotation = q * rotation;
         }
 
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position, Vector3.up);
     }
 }
