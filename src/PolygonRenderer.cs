@@ -2,7 +2,7 @@
  * Builds the board's mesh: a prism with numberOfSides sides, outerSize the radius of its
  * circumscribed circle, height high from the object's origin upward. Each side gives a top, a
  * bottom and an outer Face, which are combined into the MeshFilter's mesh, with material on the
- * MeshRenderer. The mesh is rebuilt each frame, so values set after Awake show.
+ * MeshRenderer. The mesh is built in Start, so values set right after Instantiate show.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -30,7 +30,7 @@ public class PolygonRenderer : MonoBehaviour {
         meshFilter.mesh = mesh;
     }
 
-    void Update() {
+    void Start() {
         meshRenderer.material = material;
         DrawMesh();
     }

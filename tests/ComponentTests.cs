@@ -233,7 +233,7 @@ public class ComponentTests
         Assert.Equal(new[] { 0f, 0.5f }, mesh.vertices.Select(v => v.y).Distinct().OrderBy(y => y));
         Assert.Contains(mesh.vertices, v => (v - new Vector3(4, 0, 0)).magnitude < 1e-3f);
         bord.isFlatTopped = false;
-        Step(0.02f);
+        bord.DrawMesh();
         mesh = bord.GetComponent<MeshFilter>().mesh;
         Assert.DoesNotContain(mesh.vertices, v => (v - new Vector3(4, 0, 0)).magnitude < 0.1f);
         Assert.Contains(mesh.vertices, v => (v - new Vector3(4 * Mathf.Cos(Mathf.PI / 5), 0, 4 * Mathf.Sin(Mathf.PI / 5))).magnitude < 1e-3f);
