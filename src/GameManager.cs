@@ -1241,8 +1241,11 @@ public class GameManager : NetworkBehaviour
     }
 
     [Command(requiresAuthority = false)]
-    private void CmdChosingCardByPlayerClick(Card inChoosedCard)
+    private void CmdChosingCardByPlayerClick(Card inChoosedCard, NetworkConnectionToClient sender = null)
     {
+        // Seul le joueur dont c'est le tour choisit, et seulement une carte sélectionnable d'un autre joueur
+        if (!this.OnChoosingCardStep || this.gameIsOver || sender.identity != this.playerList[this.playerIndexMustPlay] || !inChoosedCard.CardCanBeSelected)
+            return;
         Debug.Log("CLICK");
         // On passe la carte choisis par le joueur
         RpcUpdateTextureOnCard(inChoosedCard);
@@ -1375,7 +1378,8 @@ public class GameManager : NetworkBehaviour
             return;
         }
         this.cardsByPlayerDictionary.Add(inNetworkIdentity, inCardsByPlayerCards);
-        this.CmdSetPlayerIsReadyDictionary(inNetworkIdentity);
+        if (this.cardsByPlayerDictionary.Count == this.playersNumber)
+            this.CmdSetPlayerIsReadyDictionary(Player.Local.netIdentity);
     }
 
     #endregion

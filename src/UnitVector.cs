@@ -26,10 +26,10 @@ public struct UnitVector {
     public static readonly UnitVector[] VXYZs = new[] {VX, VY, VZ};
 
     /// <summary>
-    /// True when the squared length is within 2e-12 of one; components assigned directly through
-    /// the public fields bypass the normalization the constructors do.
+    /// True when the squared length is within 2e-6 of one, a few float roundings; components
+    /// assigned directly through the public fields bypass the normalization the constructors do.
     /// </summary>
-    public bool IsValid => Math.Abs(X * X + Y * Y + Z * Z - 1d) < 2e-12;
+    public bool IsValid => Math.Abs(X * X + Y * Y + Z * Z - 1d) < 2e-6;
 
     /// <summary>
     /// Index 0, 1 and 2 map to X, Y and Z, widened to double; any other index throws.

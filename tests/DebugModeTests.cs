@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Mirror;
 using UnityEngine;
@@ -28,7 +29,7 @@ static class Lobby
 public class DebugModeTests
 {
     [Fact]
-    public void DebugLobbyStartsOnlyClientsAndOnePlayerMatchShowsQuit()
+    public void DebugLobbyStartsOnlyClientsAndOnePlayerMatchShowsQuitAndRefusesOwnCard()
     {
         EngineHost.Reset();
         try
@@ -44,6 +45,16 @@ public class DebugModeTests
             Assert.True(Lobby.StepUntil(() => Lobby.Shows("TextNumberOfBomb")));
             Assert.Equal(1, UnityEngine.Object.FindObjectsOfType<GameManager>().Single().PlayersNumber);
             Assert.Contains("ui QuitButton button", EngineHost.Screen());
+            // The server refuses a choice of the player's own card, which its client never offers.
+            var gm = UnityEngine.Object.FindObjectsOfType<GameManager>().Single();
+            var step = typeof(GameManager).GetField("OnChoosingCardStep", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.True(Lobby.StepUntil(() => (bool)step.GetValue(gm)));
+            var card = UnityEngine.Object.FindObjectsOfType<Card>().First();
+            var choose = typeof(GameManager).GetMethod("CmdChosingCardByPlayerClick", BindingFlags.NonPublic | BindingFlags.Instance);
+            var args = new object[choose.GetParameters().Length];
+            args[0] = card;
+            choose.Invoke(gm, args);
+            Assert.False(card.IsChoosed);
         }
         finally { Lobby.Stop(); }
     }

@@ -21,6 +21,7 @@ public class GeometryTests
         var nearOne = U(1.000002f, 0, 0);
         Assert.Equal(1, nearOne.X, 1e-6);
         Assert.Throws<DivideByZeroException>(() => U(0, 0, 0));
+        Assert.True(U(1, 2, 3).IsValid);
     }
 
     [Fact]
