@@ -43,17 +43,14 @@ public class DebugModeTests
             Program.Execute(new[] { "hud", "host" });
             Assert.True(NetworkServer.active);
             Assert.True(Lobby.StepUntil(() => Lobby.Shows("TextNumberOfBomb")));
-            Assert.Equal(1, UnityEngine.Object.FindObjectsOfType<GameManager>().Single().PlayersNumber);
+            var gm = UnityEngine.Object.FindObjectsOfType<GameManager>().Single();
+            Assert.Equal(1, gm.PlayersNumber);
             Assert.Contains("ui QuitButton button", EngineHost.Screen());
             // The server refuses a choice of the player's own card, which its client never offers.
-            var gm = UnityEngine.Object.FindObjectsOfType<GameManager>().Single();
             var step = typeof(GameManager).GetField("OnChoosingCardStep", BindingFlags.NonPublic | BindingFlags.Instance);
             Assert.True(Lobby.StepUntil(() => (bool)step.GetValue(gm)));
             var card = UnityEngine.Object.FindObjectsOfType<Card>().First();
-            var choose = typeof(GameManager).GetMethod("CmdChosingCardByPlayerClick", BindingFlags.NonPublic | BindingFlags.Instance);
-            var args = new object[choose.GetParameters().Length];
-            args[0] = card;
-            choose.Invoke(gm, args);
+            typeof(GameManager).GetMethod("CmdChosingCardByPlayerClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(gm, new object[] { card, null });
             Assert.False(card.IsChoosed);
         }
         finally { Lobby.Stop(); }
