@@ -77,9 +77,9 @@ public class CameraGame : MonoBehaviour {
 
     private void UpdateCameraController() {
 
-        float scrollTest = Input.GetAxis("Mouse ScrollWheel");
+        float scroll = Input.GetAxis("Mouse ScrollWheel");
 
-        zoom -= scrollTest * zoomMultiplier;
+        zoom -= scroll * zoomMultiplier;
         zoom = Mathf.Clamp(zoom, minZoom, maxZoom);
 
         // The orthographic size eases toward zoom, so a reset or clamp takes effect over a few

@@ -1003,11 +1003,11 @@ public class GameManager : NetworkBehaviour
         ServResetPlayerIsReadyDictionary();
 
         var cardsByPlayerDictionaryTemp = new List<List<Card>>();
-        var tidIdentityByPlayerDictionaryTemp = new List<NetworkIdentity>();
+        var netIdentityByPlayerDictionaryTemp = new List<NetworkIdentity>();
         foreach (KeyValuePair<NetworkIdentity, List<Card>> kvp in cardsByPlayerDictionary)
         {
             cardsByPlayerDictionaryTemp.Add(kvp.Value);
-            tidIdentityByPlayerDictionaryTemp.Add(kvp.Key);
+            netIdentityByPlayerDictionaryTemp.Add(kvp.Key);
         }
 
         RpcResetSyncCardsByPlayerDictionary();
@@ -1018,7 +1018,7 @@ public class GameManager : NetworkBehaviour
         var cptIdentityTemp = 0;
         foreach (var item in cardsByPlayerDictionaryTemp)
         {
-            RpcAddSyncCardsByPlayerDictionary(tidIdentityByPlayerDictionaryTemp[cptIdentityTemp], item);
+            RpcAddSyncCardsByPlayerDictionary(netIdentityByPlayerDictionaryTemp[cptIdentityTemp], item);
             cptIdentityTemp++;
         }
 
@@ -1474,7 +1474,7 @@ public class GameManager : NetworkBehaviour
         return outCardListByPlayer;
     }
 
-    private static bool RemovePlayerRamdomCards(int playerIndexNumber, int numberOfCards, ref List<List<string>> playersCards, out List<string> lostCards)
+    private static bool RemovePlayerRandomCards(int playerIndexNumber, int numberOfCards, ref List<List<string>> playersCards, out List<string> lostCards)
     {
         lostCards = new List<string>();
 

@@ -18,7 +18,7 @@ public class Placeblock : MonoBehaviour
     public int xMeshMaxScale = 300;
     public int zMeshMaxScale = 300;
 
-    private GameObject gm;
+    private GameObject block;
 
     private bool isBlockEditing;
     
@@ -54,13 +54,13 @@ public class Placeblock : MonoBehaviour
     void CreateBlock() {
         // Each start of editing creates a new cube; the previous one stays in the scene where it
         // was placed.
-        gm = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        block = GameObject.CreatePrimitive(PrimitiveType.Cube);
 
-        gm.transform.position = new Vector3(0, 0, 0);
-        gm.transform.localScale = new Vector3(xScaleBlock, yScaleBlock, zScaleBlock);
-        gm.transform.rotation = planeGameObjectToPlaceBlock.transform.rotation;
+        block.transform.position = new Vector3(0, 0, 0);
+        block.transform.localScale = new Vector3(xScaleBlock, yScaleBlock, zScaleBlock);
+        block.transform.rotation = planeGameObjectToPlaceBlock.transform.rotation;
         // The cube stays hidden until the first ray hit on the plane.
-        gm.SetActive(false);
+        block.SetActive(false);
     }
 
     void UpdateBlockPosition() {
@@ -105,7 +105,7 @@ public class Placeblock : MonoBehaviour
                 z = maxZMesh;
             }
 
-            gm.SetActive(true);
+            block.SetActive(true);
 
             float z_show_for_line = z % zMeshInterspace;
             z -= z_show_for_line;
@@ -115,7 +115,7 @@ public class Placeblock : MonoBehaviour
             Vector3 newPosition = new Vector3(x, hitPoint.y + yScaleBlock / 2.0f, z);
             newPosition = frame.ToAbsolute(newPosition);
 
-            gm.transform.position = newPosition;
+            block.transform.position = newPosition;
         }
     }
 }
