@@ -1431,8 +1431,7 @@ public class GameManager : NetworkBehaviour
 
     private static List<List<string>> DistributeAllCardsAtPlayers(int playersNumber, ref List<string> inCards, bool inDistributeTheRest)
     {
-        var result = DistributeCardsAtPlayers(playersNumber, int.MaxValue, ref inCards, inDistributeTheRest);
-        return result;
+        return DistributeCardsAtPlayers(playersNumber, int.MaxValue, ref inCards, inDistributeTheRest);
     }
 
     private static List<List<string>> DistributeCardsAtPlayers(int playersNumber, int cardNumberByPlayer, ref List<string> inCards, bool inDistributeTheRest)
@@ -1600,9 +1599,7 @@ public class GameManager : NetworkBehaviour
         {
             var currentCardXGap = startingX - (i * distanceGap);
 
-            var x = currentCardXGap;
-
-            outFinalPositionsByCard.Add(new Vector3(x, 0, inZValue));
+            outFinalPositionsByCard.Add(new Vector3(currentCardXGap, 0, inZValue));
         }
     }
 
@@ -1649,7 +1646,6 @@ public class GameManager : NetworkBehaviour
         outFinalPositionsByCard = new List<Vector3>();
         outQuaterionByCard = new List<Quaternion>();
 
-        int index = 0;
         for (int i = 0; i < inPositionsByCard.Count; i++)
         {
             var currentPos = inPositionsByCard[i];
@@ -1672,8 +1668,6 @@ public class GameManager : NetworkBehaviour
             var quaternionTemp = Quaternion.Euler(currentAngleEuler);
 
             outQuaterionByCard.Add(quaternionInspector * quaternionTemp);
-
-            index++;
         }
     }
 

@@ -81,7 +81,7 @@ public class Player : NetworkBehaviour
     {
         // Returns false when no server is running, otherwise whether every connected player has
         // told the server that it is ready.
-        if (!NetworkServer.active) return default;
+        if (!NetworkServer.active) return false;
 
         return NetworkServer.connections.Values.All(conn => ReadyClients.Contains(conn.identity));
     }

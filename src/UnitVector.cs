@@ -419,7 +419,7 @@ public struct UnitVector {
             // Only a zero vector reaches this branch with _F1 of zero, and it has no direction to
             // normalize.
             if (_F1 == 0) throw new DivideByZeroException();
-            var _Norm = (float) Mathf.Sqrt(_F1);
+            var _Norm = Mathf.Sqrt(_F1);
             X = inX / _Norm;
             Y = inY / _Norm;
             Z = inZ / _Norm;
